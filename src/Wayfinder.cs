@@ -130,7 +130,7 @@ sealed class Wayfinder : Form {
     /// leaving is set once a launch or close begins, so music stops and late load callbacks are
     /// ignored. loadingMusic is true from LoadAsync until its completion handler runs.
     /// </summary>
-    bool musicEnabled, overSpeaker, leaving, loadingMusic, playingMusic;
+    bool musicEnabled, overSpeaker, leaving, loadingMusic, playingMusic, musicKeyHeld;
     SoundPlayer music;
     /// <summary>
     /// Resource stream the SoundPlayer loads from. It is held for the player's lifetime and
@@ -536,9 +536,10 @@ sealed class Wayfinder : Form {
     }
     protected override bool ProcessCmdKey(ref Message msg, Keys key) {
         if (key == Keys.F7) {
-            // The self-check sends F7 with this LParam bit set and expects no second toggle.
-            // Holding the key therefore switches music once, yet the key is always consumed.
-            if (((long)msg.LParam & 0x40000000) == 0) ToggleMusic();
+            // Holding the key switches music once, yet the key is always consumed. The release
+            // is tracked in OnKeyUp, because Mono sets LParam's repeat bit on every press.
+            if (!musicKeyHeld) ToggleMusic();
+            musicKeyHeld = true;
             return true;
         }
         // Excludes the minimize and close boxes from Tab and arrow cycling.
@@ -1431,6 +1432,10 @@ sealed class Wayfinder : Form {
         // Guards against a zero client size, such as while minimized, before dividing by it.
         return ClientSize.Width > 0 && ClientSize.Height > 0 &&
             speaker.Contains(p.X * 1280 / ClientSize.Width, p.Y * 720 / ClientSize.Height);
+    }
+    protected override void OnKeyUp(KeyEventArgs e) {
+        if (e.KeyCode == Keys.F7) musicKeyHeld = false;
+        base.OnKeyUp(e);
     }
     protected override void OnMouseLeave(EventArgs e) {
         base.OnMouseLeave(e);
