@@ -104,7 +104,13 @@ internal sealed class FriendBook
             Entries.Add(new KeyValuePair<string,string>(parts[0], parts[1]));
           }
         }
-        else Mine = Create();
+        else
+        {
+          // The new code is saved at once, so an add or remove refused below still keeps it.
+          Mine = Create();
+          File.WriteAllLines(file + ".new", new[] { Mine });
+          File.Move(file + ".new", file);
+        }
 
         if (id != null)
         {
@@ -128,9 +134,8 @@ internal sealed class FriendBook
           }
         }
 
-        // An unchanged existing file is not rewritten, and a new file is written once to save the
-        // newly created code.
-        if (!existed || id != null)
+        // An unchanged file is not rewritten.
+        if (id != null)
         {
           List<string> output = new List<string> { Mine };
           foreach (KeyValuePair<string,string> f in Entries)
@@ -138,8 +143,7 @@ internal sealed class FriendBook
           string temporary = file + ".new";
           // Writing to a side file first means a failed write leaves Friends.txt as it was.
           File.WriteAllLines(temporary, output);
-          if (existed) File.Replace(temporary, file, null);
-          else File.Move(temporary, file);
+          File.Replace(temporary, file, null);
         }
       }
       return "";

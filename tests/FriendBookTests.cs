@@ -43,7 +43,11 @@ public class FriendBookTests : IDisposable
     public void RefreshKeepsTheOwnCodeAndTheRulesOfTheList()
     {
         var book = new FriendBook(folder);
+        // A first run whose change is refused still saves its new own code.
+        Assert.Equal("This friend has already been removed.", book.Refresh(Plain, null));
+        string created = book.Mine;
         Assert.Equal("", book.Refresh());
+        Assert.Equal(created, book.Mine);
         Assert.Equal(book.Mine, FriendBook.Normalize(book.Mine));
         var reader = new FriendBook(folder);
         Assert.Equal("", reader.Refresh());
