@@ -660,7 +660,7 @@ sealed class Wayfinder : Form {
         Bitmap art = views[index];
         // z runs from 0 at t = -Dissolve, when the image starts fading in, to 1 at t = Period,
         // when it is gone. Its pan is therefore continuous from fade-in to hand-off.
-        double z = (t + Dissolve) / 8.35;
+        double z = (t + Dissolve) / (Period + Dissolve);
         // The crop slides right from 0.9% to 8.3% of the width and up from 7.4% to 5.8% of the
         // height, always showing 1/1.165 of the picture. This gives a slow pan with slight
         // magnification.
@@ -960,7 +960,7 @@ sealed class Wayfinder : Form {
     /// entry is ignored, leaving the page as it is.
     /// </summary>
     void TurnList(int direction) {
-        int next = first + direction * 4;
+        int next = first + direction * perPage;
         if (next < 0 || next >= friends.Entries.Count) return;
         first = next; Open(Page.Friends);
         // Item 0 is Add a friend, so focus 1 puts the first contact of the new page under the
@@ -1013,16 +1013,16 @@ sealed class Wayfinder : Form {
                 if (error != "") { Add(208, "Try again", "", 13, () => Open(Page.Friends)); return; }
                 // Clamps first after removals to the last full page start. For example, five
                 // entries with first 8 give 4; with no entries, (0 - 1) / 4 truncates to 0.
-                if (first >= friends.Entries.Count) first = Math.Max(0, (friends.Entries.Count - 1) / 4 * 4);
+                if (first >= friends.Entries.Count) first = Math.Max(0, (friends.Entries.Count - 1) / perPage * perPage);
                 Add(207, "Add a friend", "", 1, () => { code = nickname = ""; Open(Page.AddFriend); });
-                for (int i = first; i < first + 4 && i < friends.Entries.Count; i++) {
+                for (int i = first; i < first + perPage && i < friends.Entries.Count; i++) {
                     var entry = friends.Entries[i];
                     // Each row shows the nickname with the code as its hint. The closure captures
                     // its own entry, so the clicked row opens that contact.
                     Add(308 + (i - first) * 63, entry.Value, entry.Key, 13, () => { selected = entry; Open(Page.Contact); });
                 }
                 if (first > 0) FriendButton(78, 561, 222, "Previous", 0, () => TurnList(-1));
-                if (first + 4 < friends.Entries.Count) FriendButton(365, 561, 203, "Next", 0, () => TurnList(1));
+                if (first + perPage < friends.Entries.Count) FriendButton(365, 561, 203, "Next", 0, () => TurnList(1));
                 break;
             }
             case Page.AddFriend:
@@ -1083,7 +1083,7 @@ sealed class Wayfinder : Form {
                 TextAt(g, "Your list is empty", 147, 353, 22, white, true);
                 TextAt(g, "Share your code, then add your friend's code", 108, 403, 18, mist);
                 TextAt(g, "and choose a nickname for them.", 108, 430, 18, mist);
-            } else if (count > 4) TextAt(g, "Page " + (first / 4 + 1) + " of " + ((count - 1) / 4 + 1), 378, 287, 15, mist, true, 189, false, true);
+            } else if (count > perPage) TextAt(g, "Page " + (first / perPage + 1) + " of " + ((count - 1) / perPage + 1), 378, 287, 15, mist, true, 189, false, true);
         } else if (page == Page.AddFriend) {
             TextAt(g, "FRIEND CODE", 80, 216, 14, gold, true);
             TextAt(g, "NICKNAME", 80, 334, 14, gold, true);
