@@ -493,7 +493,7 @@ sealed class Wayfinder : Form {
     }
     protected override void OnMouseDown(MouseEventArgs e) {
         int found = At(e.Location);
-        if (e.Button != System.Windows.Forms.MouseButtons.Left) return;
+        if (e.Button != MouseButtons.Left) return;
         // The speaker is checked first because it is not in items.
         if (OverMusic(e.Location)) { ToggleMusic(); return; }
         if (found >= 0) {
@@ -576,7 +576,7 @@ sealed class Wayfinder : Form {
             case Keys.V | Keys.Control:
                 // Pasted text is trimmed and then validated as a whole. A busy clipboard raises
                 // ExternalException, which is shown as a message instead of crashing the menu.
-                if (editing) try { Edit((checking ? testClipboard : Clipboard.GetText()).Trim()); } catch (System.Runtime.InteropServices.ExternalException) { error = "Clipboard is busy."; }
+                if (editing) try { Edit((checking ? testClipboard : Clipboard.GetText()).Trim()); } catch (ExternalException) { error = "Clipboard is busy."; }
                 break;
             default: return base.ProcessCmdKey(ref msg, key);
         }
@@ -747,7 +747,7 @@ sealed class Wayfinder : Form {
                 "This only removes the contact from this PC." }[(int)page], 80, 174, 18, mist);
             // Covers Friends, AddFriend, Contact and RemoveFriend, which are declared last in
             // Page.
-            if ((int)page >= (int)Page.Friends) DrawFriends(g);
+            if (page >= Page.Friends) DrawFriends(g);
             if (page == Page.Editions) DrawEditions(g);
             if (page == Page.New) {
                 TextAt(g, journeys[era], 83, 319, 17, mist);
@@ -973,7 +973,7 @@ sealed class Wayfinder : Form {
             // previous text and reports it.
             if (checking) testClipboard = value; else Clipboard.SetText(value);
             feedback = "Friend code copied."; error = "";
-        } catch (System.Runtime.InteropServices.ExternalException) {
+        } catch (ExternalException) {
             error = "Clipboard is busy. Try copying again.";
         }
     }
@@ -981,7 +981,7 @@ sealed class Wayfinder : Form {
         // Pasting always targets the code field, regardless of the current focus.
         focus = 0;
         try { Edit((checking ? testClipboard : Clipboard.GetText()).Trim()); }
-        catch (System.Runtime.InteropServices.ExternalException) {
+        catch (ExternalException) {
             error = "Clipboard is busy. Try pasting again.";
         }
     }
@@ -1131,7 +1131,7 @@ sealed class Wayfinder : Form {
             Rectangle r = button.Bounds;
             // Clicks are aimed at the centre of the button, converted from logical units back to
             // window pixels, so they go through At like a real mouse.
-            OnMouseDown(new MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, (r.X + r.Width / 2) * ClientSize.Width / 1280,
+            OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, (r.X + r.Width / 2) * ClientSize.Width / 1280,
                 (r.Y + r.Height / 2) * ClientSize.Height / 720, 0));
         };
         Action<string> shot = name => { using (var bitmap = new Bitmap(1280, 720)) using (var graph = Graphics.FromImage(bitmap)) {
@@ -1337,7 +1337,7 @@ sealed class Wayfinder : Form {
         lastLaunch = null;
         Open(Page.Editions);
         Rectangle r = items[2].Bounds;
-        OnMouseDown(new MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, (r.X + r.Width / 2) * ClientSize.Width / 1280,
+        OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, (r.X + r.Width / 2) * ClientSize.Width / 1280,
             (r.Y + r.Height / 2) * ClientSize.Height / 720, 0));
         // Toggling back must leave the settings file line for line as it was at the start.
         if (prefs.Aurora || new Preferences(folder).Aurora || !string.Equals(string.Join("|", original),
@@ -1503,7 +1503,7 @@ sealed class Wayfinder : Form {
             Scene(graph); bitmap.Save(System.IO.Path.Combine(folder, "Music.png"), ImageFormat.Png);
         }
         // Clicks inside the speaker box must toggle music off without changing page or focus.
-        OnMouseDown(new MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, (speaker.X + 24) * ClientSize.Width / 1280, (speaker.Y + 22) * ClientSize.Height / 720, 0));
+        OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, (speaker.X + 24) * ClientSize.Width / 1280, (speaker.Y + 22) * ClientSize.Height / 720, 0));
         if (musicEnabled || page != Page.Home || focus != 0) throw new Exception("Speaker button");
         musicEnabled = true; SetupMusic(folder);
         if (musicEnabled || music != null || playingMusic || System.IO.File.ReadAllText(file) != before)
