@@ -480,9 +480,9 @@ sealed class Wayfinder : Form {
     protected override void OnMouseMove(MouseEventArgs e) {
         // The hit test runs before the button check, but only left presses act.
         int found = At(e.Location);
-        bool speaker = OverMusic(e.Location);
-        if (overSpeaker != speaker) { overSpeaker = speaker; Invalidate(); }
-        if (speaker) Cursor = Cursors.Hand;
+        bool onSpeaker = OverMusic(e.Location);
+        if (overSpeaker != onSpeaker) { overSpeaker = onSpeaker; Invalidate(); }
+        if (onSpeaker) Cursor = Cursors.Hand;
         else {
             // Over a text field the cursor becomes an I-beam, and over any other item a hand.
             Cursor = found < 0 ? Cursors.Default : items[found].Icon == 9 ? Cursors.IBeam : Cursors.Hand;
