@@ -82,8 +82,7 @@ internal sealed class FriendBook
       using (FileStream owner = File.Open(file + ".lock",
           FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
       {
-        bool existed = File.Exists(file);
-        if (existed)
+        if (File.Exists(file))
         {
           string[] lines = File.ReadAllLines(file);
           // Comparing with Normalize rejects both invalid codes and codes not in the stored dashed

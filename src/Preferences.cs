@@ -122,7 +122,7 @@ internal sealed class Preferences
             // Auto entries show their resolved value, so a tier 2 frame cap on Auto reads "Auto
             // /   60".
             string option = i == 0 ? Choices[0][Tier] : i == 1 ? Choices[1][Size] : Cap.ToString();
-            return "Auto" + "   /   " + option;
+            return "Auto   /   " + option;
         }
 
         return Choices[i][Value[i]];
