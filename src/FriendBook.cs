@@ -82,6 +82,8 @@ internal sealed class FriendBook
       using (FileStream owner = File.Open(file + ".lock",
           FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
       {
+        // Writing to a side file first means a failed write leaves Friends.txt as it was.
+        string temporary = file + ".new";
         if (File.Exists(file))
         {
           string[] lines = File.ReadAllLines(file);
@@ -107,8 +109,8 @@ internal sealed class FriendBook
         {
           // The new code is saved at once, so an add or remove refused below still keeps it.
           Mine = Create();
-          File.WriteAllLines(file + ".new", new[] { Mine });
-          File.Move(file + ".new", file);
+          File.WriteAllLines(temporary, new[] { Mine });
+          File.Move(temporary, file);
         }
 
         if (id != null)
@@ -139,8 +141,6 @@ internal sealed class FriendBook
           List<string> output = new List<string> { Mine };
           foreach (KeyValuePair<string,string> f in Entries)
             output.Add(f.Key + "\t" + f.Value);
-          string temporary = file + ".new";
-          // Writing to a side file first means a failed write leaves Friends.txt as it was.
           File.WriteAllLines(temporary, output);
           File.Replace(temporary, file, null);
         }
